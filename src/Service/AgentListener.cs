@@ -34,8 +34,8 @@ namespace SSOAgentWindowsUI.Service
 
             //root path
             string rootPath = Environment.CurrentDirectory;
-            if(!rootPath.EndsWith("\\"))
-                rootPath += "\\";
+            if(!rootPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                rootPath += Path.DirectorySeparatorChar;
 
             //ui path
             string WEB_UI_FILES_PATH = rootPath + ConfigurationManager.AppSettings["WEB_UI_FILES_PATH"];
@@ -44,8 +44,8 @@ namespace SSOAgentWindowsUI.Service
                 WEB_UI_FILES_PATH = WEB_UI_FILES_PATH.Substring(0, WEB_UI_FILES_PATH.Length - 1);
             }
 
-            if (!WEB_UI_FILES_PATH.EndsWith("\\"))
-                WEB_UI_FILES_PATH += "\\";
+            if (!WEB_UI_FILES_PATH.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                WEB_UI_FILES_PATH += Path.DirectorySeparatorChar;
 
             //get rest server url
             string WINDOWS_SERVICE_PORT = "http://localhost:" + ConfigurationManager.AppSettings["WINDOWS_SERVICE_PORT"] + "/";
@@ -388,8 +388,8 @@ namespace SSOAgentWindowsUI.Service
         private static string ResolveUiFilePath(string basePath, string relativePath)
         {
             string baseFull = Path.GetFullPath(basePath);
-            if (!baseFull.EndsWith("\\"))
-                baseFull += "\\";
+            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                baseFull += Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(Path.Combine(baseFull, relativePath));
             if (!fullPath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
             {
