@@ -104,6 +104,10 @@ namespace SSOAgentWindowsUI.Tests
             HttpWebResponse unknown = Send("GET", "index.txt");
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
             Assert.Equal("<html>404 Not Found</html>", ReadText(unknown));
+            using (HttpWebResponse missingFolder = Send("GET", "nofolder/main.js"))
+            {
+                Assert.Equal(HttpStatusCode.NotFound, missingFolder.StatusCode);
+            }
 
             //A raw request, since WebRequest would drop the "..".
             File.WriteAllText("outside.html", "<html>outside</html>");

@@ -320,7 +320,7 @@ namespace SSOAgentWindowsUI.Service
                         #endregion
                     }
                 }
-                catch (FileNotFoundException)
+                catch (IOException e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
                 {
                     response.StatusCode = 404;
                     string strResponseValue = "<html>404 Not Found</html>";
