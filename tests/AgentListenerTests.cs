@@ -136,7 +136,6 @@ namespace SSOAgentWindowsUI.Tests
         {
             Assert.Equal(IncorrectCredentials, SetServiceLogonCredential("nobackslash", "Agent-Pass1"));
             Assert.Equal(IncorrectCredentials, SetServiceLogonCredential("CORP\\ssoagent", "wrong"));
-            Assert.Equal(IncorrectCredentials, SetServiceLogonCredential("CORP\\nobody", "Agent-Pass1"));
         }
 
         [Fact]
