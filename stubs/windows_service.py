@@ -3,7 +3,8 @@
 
 Listens on localhost at the WINDOWS_SERVICE_PORT that App.config names (or the config file
 given as the first argument) and answers each POSTed {"MethodName": ..., "MethodInput": ...}
-with JSON made from it: Result, Message and MethodOutput holding what was asked.
+with JSON made from it: Result, Message and MethodOutput holding what was asked
+(status 400 for a body that is no such call).
 """
 import json
 import os
@@ -22,15 +23,17 @@ def service_port(config_file):
 class ServiceHandler(BaseHTTPRequestHandler):
     def do_POST(self):
         body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        status = 200
         try:
             call = json.loads(body.decode("utf-8"))
             reply = {"Result": True,
                      "Message": "%s done." % call["MethodName"],
                      "MethodOutput": {"MethodName": call["MethodName"], "MethodInput": call.get("MethodInput")}}
         except (ValueError, KeyError, TypeError) as error:
+            status = 400
             reply = {"Result": False, "Message": "Bad call: %s" % error, "MethodOutput": None}
         data = json.dumps(reply).encode("utf-8")
-        self.send_response(200)
+        self.send_response(status)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()

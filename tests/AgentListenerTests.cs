@@ -129,6 +129,9 @@ namespace SSOAgentWindowsUI.Tests
             Assert.Contains("\"MethodName\": \"GetStatus\"", ReadText(status));
 
             Assert.Contains("\"MethodName\": \"GetVersion\"", ReadText(Send("POST", "", "{\"MethodName\":\"GetVersion\",\"MethodInput\":{}}")));
+
+            //The service answers a body that is no call with an error status.
+            Assert.Equal("{Result:false, Message:'The remote server returned an error: (400) Bad Request.', MethodOutput: {Message: 'The remote server returned an error: (400) Bad Request.'}}", ReadText(Send("POST", "", "no call")));
         }
 
         [Fact]
@@ -136,6 +139,11 @@ namespace SSOAgentWindowsUI.Tests
         {
             Assert.Equal(IncorrectCredentials, SetServiceLogonCredential("nobackslash", "Agent-Pass1"));
             Assert.Equal(IncorrectCredentials, SetServiceLogonCredential("CORP\\ssoagent", "wrong"));
+            Assert.Equal(IncorrectCredentials, ReadText(Send("POST", "", "{\"MethodName\":\"SetServiceLogonCredential\"}")));
+            using (HttpWebResponse malformed = Send("POST", "", "{\"SetServiceLogonCredential\""))
+            {
+                Assert.Equal(HttpStatusCode.BadRequest, malformed.StatusCode);
+            }
         }
 
         [Fact]

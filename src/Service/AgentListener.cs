@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 
 using System.ServiceProcess;
 using SSOAgentWindowsUI.Contracts;
@@ -189,8 +190,8 @@ namespace SSOAgentWindowsUI.Service
                         if (jsonString.Contains("\"SetServiceLogonCredential\""))
                         {
                             ServiceLogonUserInput jsonValue = JsonSerializer.Deserializer<ServiceLogonUserInput>(jsonString);
-                            string inputDomainAndUserName = jsonValue.MethodInput.ServiceLogonUserName;
-                            string logonUserPasswd = jsonValue.MethodInput.ServiceLogonPasswd;
+                            string inputDomainAndUserName = jsonValue.MethodInput?.ServiceLogonUserName ?? "";
+                            string logonUserPasswd = jsonValue.MethodInput?.ServiceLogonPasswd;
 
                             string logonDomain = "";
                             string logonUserName = "";
@@ -209,13 +210,12 @@ namespace SSOAgentWindowsUI.Service
                             if (error == "")
                             {
                                 String attemptLogonDomain = Environment.UserDomainName;
-                                String attemptUserName = Environment.UserName;
                                 PrincipalContext p = null;
                                 bool isEffectiveMember = false;
 
                                 try
                                 {
-                                    p = new PrincipalContext(ContextType.Domain, attemptLogonDomain, attemptUserName, ContextOptions.SimpleBind.ToString());
+                                    p = new PrincipalContext(ContextType.Domain, attemptLogonDomain);
                                     isEffectiveMember = p.ValidateCredentials(logonUserName.ToUpper(), logonUserPasswd);
                                 }
                                 catch (Exception e)
@@ -223,7 +223,7 @@ namespace SSOAgentWindowsUI.Service
                                     error = e.Message;
                                 }
 
-                                if (!isEffectiveMember)
+                                if (!isEffectiveMember && error == "")
                                 {
                                     error = "Username or password is incorrect.";
                                 }
@@ -244,11 +244,11 @@ namespace SSOAgentWindowsUI.Service
                                             if (scService.Status != ServiceControllerStatus.Stopped)
                                             {
                                                 scService.Stop();
-                                                scService.WaitForStatus(ServiceControllerStatus.Stopped);
+                                                scService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                                             }
 
                                             scService.Start();
-                                            scService.WaitForStatus(ServiceControllerStatus.Running);
+                                            scService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                                         }
                                         catch (Exception e)
                                         {
@@ -271,7 +271,10 @@ namespace SSOAgentWindowsUI.Service
                             serverRequest.ContentLength = by.Length;
                             
                             //receive for browser request message, and then resend to windows service
-                            serverRequest.GetRequestStream().Write(by, 0, by.Length);
+                            using (Stream requestStream = serverRequest.GetRequestStream())
+                            {
+                                requestStream.Write(by, 0, by.Length);
+                            }
 
                             //receive for windows service response message
                             WebResponse serverResponse = serverRequest.GetResponse();
@@ -299,6 +302,7 @@ namespace SSOAgentWindowsUI.Service
 
                             sr = new StreamReader(serverResponse.GetResponseStream());
                             string cont = sr.ReadToEnd();
+                            serverResponse.Close();
 
                             //send the windows service response message
                             byte[] bytes = Encoding.UTF8.GetBytes(cont);
@@ -319,6 +323,11 @@ namespace SSOAgentWindowsUI.Service
 
                         #endregion
                     }
+                    else
+                    {
+                        response.StatusCode = (int)HttpStatusCode.MethodNotAllowed;
+                        response.Close();
+                    }
                 }
                 catch (IOException e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
                 {
@@ -329,16 +338,20 @@ namespace SSOAgentWindowsUI.Service
                     sw = new StreamWriter(response.OutputStream);
                     sw.Write(strResponseValue);
                 }
-                catch (HttpListenerException)
+                catch (Exception e) when (e is HttpListenerException || e is SerializationException)
                 {
                     response.StatusCode = 400;
                     response.ContentType = "text/html";
                     sw = new StreamWriter(response.OutputStream);
                     sw.Write("");
                 }
-                catch (WebException)
+                catch (WebException e)
                 {
-                    //Do nothing
+                    string strResponseValue = "{Result:false, Message:'" + e.Message.Replace("'", "") + "', MethodOutput: {Message: '" + e.Message.Replace("'", "") + "'}}";
+                    response.ContentLength64 = Encoding.UTF8.GetByteCount(strResponseValue);
+                    response.ContentType = "application/json";
+                    sw = new StreamWriter(response.OutputStream);
+                    sw.Write(strResponseValue);
                 }
                 finally
                 {

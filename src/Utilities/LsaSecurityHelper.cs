@@ -90,7 +90,7 @@ namespace SSOAgentWindowsUI.Utilities
 
             // pointer for LsaAddAccountRights()
             LSA_UNICODE_STRING[] UserRights = new LSA_UNICODE_STRING[1];
-            UserRights[0] = new LSA_UNICODE_STRING { Buffer = privilege,  Length = (ushort)(privilege.Length * 2), MaximumLength = (ushort)((privilege.Length * 2 + 1) * 2) };
+            UserRights[0] = new LSA_UNICODE_STRING { Buffer = privilege,  Length = (ushort)(privilege.Length * 2), MaximumLength = (ushort)((privilege.Length + 1) * 2) };
 
             ntsResult = LsaAddAccountRights(policyHandle, sid, UserRights, 1);
 

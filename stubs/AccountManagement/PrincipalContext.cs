@@ -12,16 +12,11 @@ namespace System.DirectoryServices.AccountManagement
         Domain = 1
     }
 
-    public enum ContextOptions
-    {
-        SimpleBind = 2
-    }
-
     public class PrincipalContext
     {
         private readonly string usersFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "domain-users.txt");
 
-        public PrincipalContext(ContextType contextType, string name, string userName, string password)
+        public PrincipalContext(ContextType contextType, string name)
         {
         }
 
