@@ -347,7 +347,8 @@ namespace SSOAgentWindowsUI.Service
                 }
                 catch (WebException e)
                 {
-                    string strResponseValue = "{Result:false, Message:'" + e.Message.Replace("'", "") + "', MethodOutput: {Message: '" + e.Message.Replace("'", "") + "'}}";
+                    string error = e.Message.Replace("'", "");
+                    string strResponseValue = "{Result:false, Message:'" + error + "', MethodOutput: {Message: '" + error + "'}}";
                     response.ContentLength64 = Encoding.UTF8.GetByteCount(strResponseValue);
                     response.ContentType = "application/json";
                     sw = new StreamWriter(response.OutputStream);
