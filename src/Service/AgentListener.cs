@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
-using System.Text; using System.IO;
+using System.Text;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Configuration;
@@ -49,7 +50,7 @@ namespace SSOAgentWindowsUI.Service
                 WEB_UI_FILES_PATH += Path.DirectorySeparatorChar;
 
             //get rest server url
-            string WINDOWS_SERVICE_PORT = "http://localhost:" + ConfigurationManager.AppSettings["WINDOWS_SERVICE_PORT"] + "/";
+            string windowsServiceUrl = "http://localhost:" + ConfigurationManager.AppSettings["WINDOWS_SERVICE_PORT"] + "/";
 
             //Generate an unused port
             Random rd = new Random();
@@ -181,7 +182,7 @@ namespace SSOAgentWindowsUI.Service
 
                         string jsonString = "";
                         string error = "";
-                        HttpWebRequest serverRequest = WebRequest.Create(WINDOWS_SERVICE_PORT) as HttpWebRequest;
+                        HttpWebRequest serverRequest = WebRequest.Create(windowsServiceUrl) as HttpWebRequest;
                         sr = new StreamReader(request.InputStream, Encoding.UTF8);
                         jsonString = sr.ReadToEnd();
 
@@ -210,13 +211,13 @@ namespace SSOAgentWindowsUI.Service
                             if (error == "")
                             {
                                 String attemptLogonDomain = Environment.UserDomainName;
-                                PrincipalContext p = null;
+                                PrincipalContext principalContext = null;
                                 bool isEffectiveMember = false;
 
                                 try
                                 {
-                                    p = new PrincipalContext(ContextType.Domain, attemptLogonDomain);
-                                    isEffectiveMember = p.ValidateCredentials(logonUserName.ToUpper(), logonUserPasswd);
+                                    principalContext = new PrincipalContext(ContextType.Domain, attemptLogonDomain);
+                                    isEffectiveMember = principalContext.ValidateCredentials(logonUserName.ToUpper(), logonUserPasswd);
                                 }
                                 catch (Exception e)
                                 {
@@ -267,13 +268,13 @@ namespace SSOAgentWindowsUI.Service
                             serverRequest.Method = request.HttpMethod;
                             serverRequest.ContentType = request.ContentType;
 
-                            byte[] by = Encoding.UTF8.GetBytes(jsonString);
-                            serverRequest.ContentLength = by.Length;
+                            byte[] requestBytes = Encoding.UTF8.GetBytes(jsonString);
+                            serverRequest.ContentLength = requestBytes.Length;
                             
                             //receive for browser request message, and then resend to windows service
                             using (Stream requestStream = serverRequest.GetRequestStream())
                             {
-                                requestStream.Write(by, 0, by.Length);
+                                requestStream.Write(requestBytes, 0, requestBytes.Length);
                             }
 
                             //receive for windows service response message
