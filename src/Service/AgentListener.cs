@@ -149,9 +149,8 @@ namespace SSOAgentWindowsUI.Service
                         {
                             //.../img/banner.png
                             fs = new FileStream(ResolveUiFilePath(WEB_UI_FILES_PATH, uri), FileMode.Open, FileAccess.Read);
-                            byte[] fileBytes = new byte[fs.Length];
                             br = new BinaryReader(fs);
-                            fileBytes = br.ReadBytes(Convert.ToInt32(fs.Length));
+                            byte[] fileBytes = br.ReadBytes(Convert.ToInt32(fs.Length));
 
                             if (uri.EndsWith("png", StringComparison.OrdinalIgnoreCase))
                             {
@@ -332,7 +331,7 @@ namespace SSOAgentWindowsUI.Service
                 }
                 catch (IOException e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
                 {
-                    response.StatusCode = 404;
+                    response.StatusCode = (int)HttpStatusCode.NotFound;
                     string strResponseValue = "<html>404 Not Found</html>";
                     response.ContentLength64 = Encoding.UTF8.GetByteCount(strResponseValue);
                     response.ContentType = "text/html";
@@ -341,7 +340,7 @@ namespace SSOAgentWindowsUI.Service
                 }
                 catch (Exception e) when (e is HttpListenerException || e is SerializationException)
                 {
-                    response.StatusCode = 400;
+                    response.StatusCode = (int)HttpStatusCode.BadRequest;
                     response.ContentType = "text/html";
                     sw = new StreamWriter(response.OutputStream);
                     sw.Write("");
