@@ -189,7 +189,7 @@ namespace SSOAgentWindowsUI.Service
 
                         if (jsonString.Contains("\"SetServiceLogonCredential\""))
                         {
-                            ServiceLogonUserInput jsonValue = JsonSerializer.Deserializer<ServiceLogonUserInput>(jsonString);
+                            ServiceLogonUserInput jsonValue = JsonSerializer.Deserialize<ServiceLogonUserInput>(jsonString);
                             string inputDomainAndUserName = jsonValue.MethodInput?.ServiceLogonUserName ?? "";
                             string logonUserPasswd = jsonValue.MethodInput?.ServiceLogonPasswd;
 

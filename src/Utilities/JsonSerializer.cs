@@ -24,22 +24,18 @@ namespace SSOAgentWindowsUI.Utilities
 
                 json.WriteObject(stream, obj);
 
-                var builder = new StringBuilder();
-                builder.Append(Encoding.UTF8.GetString(stream.ToArray()));
-
-                return builder.ToString();
+                return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
         /// <summary>
-        /// Deserializer
+        /// Deserialize
         /// </summary>
-        public static T Deserializer<T>(string jsonString)
+        public static T Deserialize<T>(string jsonString)
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
             using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(jsonString)))
             {
-                T list = (T)ser.ReadObject(stream);
-                return list;
+                return (T)ser.ReadObject(stream);
             }
         }
     }
