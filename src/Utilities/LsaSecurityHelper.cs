@@ -11,7 +11,7 @@ namespace SSOAgentWindowsUI.Utilities
         internal static extern uint LsaOpenPolicy(LSA_UNICODE_STRING[] SystemName, ref LSA_OBJECT_ATTRIBUTES ObjectAttributes, int AccessMask, out IntPtr PolicyHandle);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        internal static extern uint LsaAddAccountRights(IntPtr PolicyHandle, IntPtr AcountSid, LSA_UNICODE_STRING[] UserRights, int CountOfRights);
+        internal static extern uint LsaAddAccountRights(IntPtr PolicyHandle, IntPtr AccountSid, LSA_UNICODE_STRING[] UserRights, int CountOfRights);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         internal static extern bool LookupAccountName(string lpSystemName, string lpAccountName, IntPtr Sid, ref Int32 cbSid, StringBuilder lpReferenceDomainName, ref Int32 cchReferencedDomainName, out Int32 peUse);
