@@ -54,14 +54,14 @@ namespace SSOAgentWindowsUI
 
             Form form = new Main();
             //correct specified screen size.
-            int oldWidth, oldHeight;
-            Rectangle res = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
-            oldWidth = res.Width;
-            oldHeight = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
+            int screenWidth, screenHeight;
+            Rectangle screenBounds = Screen.PrimaryScreen.Bounds;
+            screenWidth = screenBounds.Width;
+            screenHeight = screenBounds.Height;
 
-            if ((oldWidth < 900) || (oldHeight < 675))
+            if ((screenWidth < 900) || (screenHeight < 675))
             {
-                Size changeSize = new Size((int)(oldWidth * 0.8), (int)(oldHeight * 0.8));
+                Size changeSize = new Size((int)(screenWidth * 0.8), (int)(screenHeight * 0.8));
                 form.Size = changeSize;
                 form.MinimumSize = changeSize;
                 form.WindowState = FormWindowState.Maximized;
